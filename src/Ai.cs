@@ -6,6 +6,12 @@ using System.Text.RegularExpressions;
 
 namespace LuaMechanic;
 
+/// <summary>The AI the player chose: its provider, model and key ("" where it needs none).</summary>
+internal sealed record AiChoice(Provider Provider, string Model, string Key);
+
+/// <summary>A tool the model may call, with its JSON Schema.</summary>
+internal sealed record AiTool(string Name, string Description, JsonObject Schema);
+
 /// <summary>Everything sent to an AI provider. It is sent only to the AI the player chose.</summary>
 internal sealed class Ai {
 
@@ -277,7 +283,7 @@ internal sealed class Ai {
         // The home folder is replaced before the user name. It usually contains that name, so
         // doing the name first would stop the whole path from matching. Very short results such as
         // a drive root are not replaced.
-        if (home.Length > 3) text = text.Replace(home, "%USERPROFILE%", StringComparison.OrdinalIgnoreCase);
+        if (home.Length > 3) text = Regex.Replace(text, Regex.Escape(home), "%USERPROFILE%", RegexOptions.IgnoreCase);
         string user = Environment.UserName;
         // The lookarounds stop the user name from being replaced inside a longer word. Names
         // shorter than three letters are skipped because they would match too much ordinary text.

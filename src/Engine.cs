@@ -161,7 +161,7 @@ internal sealed class Engine : IDisposable
         {
             if (AddOns == null) return;
             if (!Directory.Exists(Path.Combine(AddOns, "!LuaMechanic"))) return;
-            var (file, _) = Fixer.Inside(AddOns, "!LuaMechanic\\App.lua");
+            var (file, _, _) = Fixer.Inside(AddOns, "!LuaMechanic\\App.lua");
             // A link is refused: the marker would be written where the link points.
             if (file == null) { Log.Write("didn't mark the add-on: its folder is a link"); return; }
             var text = "-- Lua Mechanic: written by the Lua Mechanic app for Windows when it is installed, so the add-on knows someone is\r\n" +
@@ -183,7 +183,7 @@ internal sealed class Engine : IDisposable
         {
             var dir = AddOns ?? Game.AddOnsFolder(Settings.AddOnsFolder);
             if (dir == null) return;
-            var (file, _) = Fixer.Inside(dir, "!LuaMechanic\\App.lua");
+            var (file, _, _) = Fixer.Inside(dir, "!LuaMechanic\\App.lua");
             if (file == null || !File.Exists(file)) return;
             Fixer.WriteSafely(file, System.Text.Encoding.UTF8.GetBytes(
                 "-- Lua Mechanic: written by the Lua Mechanic app for Windows when it is installed, so the add-on knows someone is\r\n" +

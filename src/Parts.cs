@@ -25,7 +25,7 @@ internal sealed class Parts
         if (h.Length != 4 || h[0] != "LM1" || !int.TryParse(h[2], out var n)
             || !int.TryParse(h[3], out var of) || n < 1 || of < 1 || n > of || of > 20)
             return null;
-        return (h[1], n, of, rec[(pipes[3] + 1)..]);
+        return (h[1], n, of, rec.Skip(pipes[3] + 1).ToArray());
     }
 
     public int Have(string id) { lock (_open) { return _open.TryGetValue(id, out var e) ? e.Got.Count : 0; } }

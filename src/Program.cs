@@ -30,7 +30,6 @@ internal static class Program
             return 0;
         }
 
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         // UI-thread errors are logged here rather than shown.
@@ -48,4 +47,11 @@ internal static class Program
 
     [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr h, int cmd);
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr h);
+}
+
+/// <summary>This build's version, for the start-up line in the log.</summary>
+internal static class Version
+{
+    public const string Number = "1.0.0";
+    public const int Build = 1;
 }

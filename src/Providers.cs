@@ -4,6 +4,9 @@ using System.Text.Json.Nodes;
 
 namespace LuaMechanic;
 
+/// <summary>The AI services on offer, in the order of Providers.All.</summary>
+internal enum Provider { Claude, OpenAI, Gemini, Grok, DeepSeek, Local }
+
 /// <summary>
 /// One entry per provider, in the order they are offered. Steps are the sign-up instructions,
 /// Models are the known model names, and an empty ChatUrl means calls don't go through a
@@ -84,9 +87,9 @@ internal static class Providers
         // are kept, in reverse alphabetical order, without putting the known models first.
         if (p == Provider.Claude)
         {
-            var c = new Anthropic.AnthropicClient(key);
-            var page = await c.Models.List(new Anthropic.Models.Models.ModelListParams { PageSize = 1000 }, ct);
-            return page.Data.Select(m => m.ID).Where(id => id.StartsWith("claude-")).Order()
+            var c = new Anthropic.AnthropicClient { ApiKey = key };
+            var page = await c.Models.List(new Anthropic.Models.Models.ModelListParams { Limit = 1000 }, ct);
+            return page.Items.Select(m => m.ID).Where(id => id.StartsWith("claude-")).Order()
                 .Reverse().ToArray();
         }
 

@@ -6,9 +6,7 @@ internal static class Report
     /// <summary>A message you can paste in a chat or an issue to tell an add-on's author about the error.</summary>
     public static string Draft(ErrorEntry e, Suggestion? s, AppliedFix? fix, Fixer fixer)
     {
-        // If the AI decided the real owner is a different add-on, say so rather than sending
-        // its report to the wrong author.
-        var who = s?.Culprit is { Length: > 0 } c && Directory.Exists(Path.Combine(fixer.AddOns, c)) ? c : e.AddOn;
+        var who = Greeted(e, s, fixer);
         // An empty version is left out of the greeting instead of leaving a double space.
         var ver = fixer.AddOnVersion(who);
         var text = new System.Text.StringBuilder();
@@ -37,6 +35,12 @@ internal static class Report
         text.AppendLine().AppendLine("Thanks for the add-on!");
         return text.ToString();
     }
+
+    /// <summary>The add-on whose author the draft greets.</summary>
+    public static string Greeted(ErrorEntry e, Suggestion? s, Fixer fixer) =>
+        // If the AI decided the real owner is a different add-on, say so rather than sending
+        // its report to the wrong author.
+        s?.Culprit is { Length: > 0 } c && Directory.Exists(Path.Combine(fixer.AddOns, c)) ? c : e.AddOn;
 
     /// <summary>
     /// A 2000-character stack becomes its first 1500 characters plus a line with "...".
