@@ -43,6 +43,7 @@ internal sealed class MainForm : Form
         var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(16, 12, 16, 4) };
         var folderRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
         _folder.Margin = new Padding(0, 12, 12, 0);
+        _notice.MaximumSize = new Size(1100, 0);
         folderRow.Controls.AddRange(new Control[] { _folder, _pick });
         top.Controls.AddRange(new Control[] { Theme.Label("Lua Mechanic", 16, FontStyle.Bold, Theme.Navy), folderRow, _link, _notice });
 
@@ -388,7 +389,7 @@ internal sealed class AiSetupForm : Form
             if (info.NeedsKey) Settings.SetKey(p, key);
             _settings.KnownModels[p.ToString()] = models;
             FillModels();
-            if (_model.SelectedIndex < 0 && _model.Items.Count > 0) _model.SelectedIndex = 0;
+            if (models.Length > 0 && !models.Contains(_settings.ModelFor(p))) _model.SelectedItem = models[0];
             _status.ForeColor = Theme.Go;
             _status.Text = $"It works: {models.Length} model(s) found. Pick one and click Save.";
         }

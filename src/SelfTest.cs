@@ -18,7 +18,7 @@ internal static class SelfTest
             engine.Unmark();
             return 0;
         }
-        Settings.Folder = Path.Combine(Path.GetTempPath(), "LuaMechanic-selftest-" + Guid.NewGuid().ToString("N"));
+        Settings.Folder = Temp;
         (string, Action)[] checks =
         [
             ("terms: declining exits, agreeing is remembered", Terms),
@@ -51,11 +51,15 @@ internal static class SelfTest
             try { check(); passed++; Console.WriteLine("ok    " + name); }
             catch (Exception e) { failed++; Console.WriteLine($"FAIL  {name}: {e.Message}"); }
         }
+        try { Directory.Delete(Temp, recursive: true); } catch (IOException) { }
         Console.WriteLine($"{passed} passed, {failed} failed");
         return failed > 0 ? 1 : 0;
     }
 
     // ------------------------------------------------------------------ helpers
+
+    /// <summary>This run's folder: every check writes below it, and it goes when the run ends.</summary>
+    static readonly string Temp = Path.Combine(Path.GetTempPath(), "LuaMechanic-selftest-" + Guid.NewGuid().ToString("N"));
 
     static void Is(bool ok, string what) { if (!ok) throw new Exception(what); }
 
@@ -69,7 +73,7 @@ internal static class SelfTest
     /// <summary>A new game folder with one add-on whose line 3 fails, and a new Settings.Folder beside it.</summary>
     static string Game(string lua = "local Broken = {}\nlocal t = nil\nprint(t.x)\nreturn Broken\n")
     {
-        var root = Path.Combine(Path.GetTempPath(), "LuaMechanic-test-" + Guid.NewGuid().ToString("N"));
+        var root = Path.Combine(Temp, Guid.NewGuid().ToString("N"));
         Settings.Folder = Path.Combine(root, "app");
         Write(root, "Broken/Broken.toc", "## Interface: 16001\n## Title: |cff00ff00Broken|r\n## Version: 1.2\nBroken.lua\n");
         Write(root, "Broken/Broken.lua", lua);
