@@ -215,8 +215,9 @@ internal sealed class Fixer
             if (f.Text.IndexOf(before, at + 1, StringComparison.Ordinal) >= 0)
                 throw new InvalidOperationException($"The text this fix changes stands more than once in {rel}, so it can't tell which to change. Ask again.");
             Func<string, string> code = rel.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) ? LuaCheck.XmlCode : LuaCheck.Code;
-            var added = Refused.Matches(code(edit.After)).Cast<Match>().Select(m => m.Value).Distinct()
-                .FirstOrDefault(name => Count(code(edit.After), name) > Count(code(edit.Before), name));
+            string codeBefore = code(edit.Before), codeAfter = code(edit.After);
+            var added = Refused.Matches(codeAfter).Cast<Match>().Select(m => m.Value)
+                .FirstOrDefault(name => Count(codeAfter, name) > Count(codeBefore, name));
             if (added != null)
                 throw new InvalidOperationException($"Lua Mechanic refuses this fix: it adds {added}, which a compatibility fix never needs.");
             if (LuaCheck.NewerLua(edit) is { } newer)
