@@ -319,7 +319,7 @@ internal static class SelfTest
         var root = Game();
         using var engine = Started(root);
         var e = Entry(engine);
-        var s = Wait(() => engine.Ai!.AskAsync(new AiChoice(p, p == Provider.Claude ? "claude-haiku-5-5" : "stand-in", p == Provider.Claude ? "sk-test" : ""), e, _ => { }, CancellationToken.None));
+        var s = Wait(() => engine.Ai!.AskAsync(new AiChoice(p, p == Provider.Claude ? ClaudeAi.DefaultModel : "stand-in", p == Provider.Claude ? "sk-test" : ""), e, _ => { }, CancellationToken.None));
         Is(s.CanFix && s.Edits.Count == 1, "no fix came back: " + s.Summary);
         engine.Fixer!.Apply(e, s);
         Is(File.ReadAllText(Path.Combine(AddOnsOf(root), "Broken", "Broken.lua")).Contains(s.Edits[0].After), "the fix wasn't applied");
