@@ -216,8 +216,9 @@ internal sealed class Fixer
                 throw new InvalidOperationException($"The text this fix changes stands more than once in {rel}, so it can't tell which to change. Ask again.");
             Func<string, string> code = rel.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) ? LuaCheck.XmlCode : LuaCheck.Code;
             string codeBefore = code(edit.Before), codeAfter = code(edit.After);
-            var added = Refused.Matches(codeAfter).Cast<Match>().Select(m => m.Value)
-                .FirstOrDefault(name => Count(codeAfter, name) > Count(codeBefore, name));
+            var was = Refused.Matches(codeBefore).Cast<Match>().GroupBy(m => m.Value).ToDictionary(g => g.Key, g => g.Count());
+            var added = Refused.Matches(codeAfter).Cast<Match>().GroupBy(m => m.Value)
+                .FirstOrDefault(g => g.Count() > was.GetValueOrDefault(g.Key))?.Key;
             if (added != null)
                 throw new InvalidOperationException($"Lua Mechanic refuses this fix: it adds {added}, which a compatibility fix never needs.");
             if (LuaCheck.NewerLua(edit) is { } newer)
@@ -232,12 +233,13 @@ internal sealed class Fixer
         }
 
         var id = DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var fixedAddOn = order[0].Split('\\')[0];
         var fix = new AppliedFix
         {
             Id = id,
             Signature = e.Signature,
-            AddOn = order[0].Split('\\')[0],
-            AddOnVersion = AddOnVersion(order[0].Split('\\')[0]),
+            AddOn = fixedAddOn,
+            AddOnVersion = AddOnVersion(fixedAddOn),
             Summary = s.Summary,
             BackupFolder = Path.Combine(Settings.Folder, "backups", id),
             Applied = DateTime.Now,
@@ -276,9 +278,6 @@ internal sealed class Fixer
         Log.Write($"fix {id} applied to {fix.AddOn}: {string.Join(", ", order)}");
         return fix;
     }
-
-    private static int Count(string code, string name) =>
-        Regex.Matches(code, @"\b" + name + @"\b").Count;
 
     /// <summary>
     /// Restores from the backup each file still as the fix left it, leaves one already as it was
