@@ -272,7 +272,9 @@ sealed class Store
                 string old = e.Signature;
                 e.AddOn = ao;
                 e.File = f;
-                e.Signature = ErrorEntry.MakeSignature(e.AddOn, e.File, e.Line, e.Message);
+                // The raw message is not stored, so its part of the old key is kept: the cleaned
+                // Message would give a key that later reports of the same error never match.
+                e.Signature = ErrorEntry.MakeSignature(e.AddOn, e.File, e.Line, old.Split(['|'], 4) is [_, _, _, var m] ? m : e.Message);
                 // The fix was applied under the old key. Without this it would
                 // never look applied again.
                 foreach (var fx in s.Fixes.Where(f => f.Signature == old)) fx.Signature = e.Signature;
@@ -353,13 +355,13 @@ sealed class Store
         {
             Errors.Add(e);
             // The list holds at most 300 entries while some can be evicted. Entries are scanned
-            // oldest first. If every older entry has a live fix, the loop stops and the list grows
-            // past 300.
+            // oldest first, never the one just added. If every older entry has a live fix, the
+            // loop stops and the list grows past 300.
             while (Errors.Count > 300)
             {
                 // Evict the oldest entry that has no live fix recorded. An entry
                 // whose fix is still in place stays, so its record is never lost.
-                var victim = Errors.FirstOrDefault(x => !Fixes.Any(f => f.Signature == x.Signature && f.State != "undone"));
+                var victim = Errors.FirstOrDefault(x => x != e && !Fixes.Any(f => f.Signature == x.Signature && f.State != "undone"));
                 if (victim == null) break;               // never evict what we might still need
                 Errors.Remove(victim);
             }

@@ -175,7 +175,8 @@ internal sealed class Link : IDisposable
     }
 
     /// Copies a piece of the screen into the bitmap and its pixels into px, making
-    /// both anew when the size changed. On failure the bitmap is returned as it is.
+    /// both anew when the size changed. On failure the bitmap is let go and null is returned,
+    /// so that stale pixels are never read as a new capture.
     private static Bitmap Capture(Bitmap bmp, ref int[] px, int x, int y, int w, int h)
     {
         try
@@ -197,7 +198,8 @@ internal sealed class Link : IDisposable
         }
         catch (Exception)
         {
-            return bmp;
+            bmp?.Dispose();
+            return null;
         }
     }
 

@@ -281,7 +281,8 @@ static class SavedVars
                 var c = s[_i++];
                 if (c != '\\')
                 {
-                    Append(c.ToString(), ref bytes);
+                    // A character outside the basic plane is a surrogate pair, encoded as one.
+                    Append(char.IsSurrogatePair(s, _i - 1) ? s.Substring(_i++ - 1, 2) : c.ToString(), ref bytes);
                     continue;
                 }
                 if (_i >= s.Length)
