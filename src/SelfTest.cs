@@ -197,7 +197,7 @@ internal static class SelfTest
         Is(File.ReadAllText(app).Contains("LuaMechanic_AppSeen = nil"), "App.lua wasn't taken back");
     }
 
-    static string SavedFile(string account, string errors, string sessions = "", bool send = true) =>
+    static string SavedFile(string errors, string sessions = "", bool send = true) =>
         $"LuaMechanicDB = {{\n\tsend = {(send ? "true" : "false")},\n\tsessions = {{ {sessions} }},\n\terrors = {{\n{errors}\t}},\n}}\n";
 
     static string SavedError(string id, string msg, int line, long last, string locals = "") =>
@@ -208,9 +208,9 @@ internal static class SelfTest
         var root = Game();
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         Directory.CreateDirectory(Path.Combine(root, "_forever_", "WTF", "Account", "ZORBAX", "Stormreach", "Kelvaris"));
-        Write(root, "WTF/Account/ZORBAX/SavedVariables/!LuaMechanic.lua", SavedFile("ZORBAX",
+        Write(root, "WTF/Account/ZORBAX/SavedVariables/!LuaMechanic.lua", SavedFile(
             SavedError("a1", "Interface/AddOns/Broken/Broken.lua:3: Kelvaris of ZORBAX hit nil", 3, now, $"user = {Environment.UserName}")));
-        Write(root, "WTF/Account/QUILLON/SavedVariables/!LuaMechanic.lua", SavedFile("QUILLON",
+        Write(root, "WTF/Account/QUILLON/SavedVariables/!LuaMechanic.lua", SavedFile(
             SavedError("b1", "Interface/AddOns/Broken/Broken.lua:2: bad argument", 2, now)));
         using var engine = Started(root);
         var errors = engine.Store.ErrorsNow();
@@ -225,17 +225,17 @@ internal static class SelfTest
     {
         var root = Game();
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var file = Write(root, "WTF/Account/ZORBAX/SavedVariables/!LuaMechanic.lua", SavedFile("ZORBAX", SavedError("a1", "boom", 3, now - 7200), send: false));
+        var file = Write(root, "WTF/Account/ZORBAX/SavedVariables/!LuaMechanic.lua", SavedFile(SavedError("a1", "boom", 3, now - 7200), send: false));
         using var engine = Started(root);
         Is(engine.Store.ErrorsNow().Count == 0, "send = false still gave errors");
-        File.WriteAllText(file, SavedFile("ZORBAX", SavedError("a1", "boom", 3, now - 7200)));
+        File.WriteAllText(file, SavedFile(SavedError("a1", "boom", 3, now - 7200)));
         engine.ReadSaved();
         var e = engine.Store.ErrorsNow().Single();
         var fix = new AppliedFix { Id = "f1", Signature = e.Signature, State = "wiped", WipedAt = DateTime.Now.AddHours(-1), AddOnsRoot = engine.AddOns! };
         engine.Store.AddFix(fix);
         engine.ReadSaved();
         Is(fix.State == "wiped", "the fix retired before any session since the update");
-        File.WriteAllText(file, SavedFile("ZORBAX", SavedError("a1", "boom", 3, now - 7200), $"{{ id = \"s2\", start = {now} }}"));
+        File.WriteAllText(file, SavedFile(SavedError("a1", "boom", 3, now - 7200), $"{{ id = \"s2\", start = {now} }}"));
         engine.ReadSaved();
         Is(fix.State == "retired", "the fix didn't retire: " + fix.State);
     }
@@ -274,7 +274,7 @@ internal static class SelfTest
     {
         var root = Game();
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        Write(root, "WTF/Account/ZORBAX/SavedVariables/!LuaMechanic.lua", SavedFile("ZORBAX",
+        Write(root, "WTF/Account/ZORBAX/SavedVariables/!LuaMechanic.lua", SavedFile(
             SavedError("a1", "first", 3, now) + SavedError("a2", "second", 2, now)));
         using var engine = Started(root);
         engine.Start();
