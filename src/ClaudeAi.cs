@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Anthropic;
-using Anthropic.Core;
 using Anthropic.Exceptions;
 using Anthropic.Models.Beta.Messages;
 
@@ -62,7 +61,7 @@ static class ClaudeAi
         Tools = tools,
         Messages = messages,
         // Humans read these answers — go easy on the thinking, not the words.
-        OutputConfig = new BetaOutputConfig { Effort = Anthropic.Models.Beta.Messages.Effort.Medium },
+        OutputConfig = new BetaOutputConfig { Effort = Effort.Medium },
       };
       if (useFallback)
       {
@@ -114,7 +113,7 @@ static class ClaudeAi
         }
         else if (block.TryPickToolUse(out var use))
         {
-          var input = System.Text.Json.Nodes.JsonNode.Parse(JsonSerializer.Serialize(use.Input)) as JsonObject;
+          var input = JsonNode.Parse(JsonSerializer.Serialize(use.Input)) as JsonObject;
 
           // A propose_fix call ends the whole exchange right away. Any other tool calls in the
           // same answer are never run.

@@ -138,7 +138,7 @@ internal sealed class MainForm : Form
         _folder.Text = _engine.AddOns != null ? "AddOns folder: " + _engine.AddOns : "No AddOns folder was found.";
         var all = _engine.Store.ErrorsNow().OrderByDescending(e => e.Last).Select(e => (Entry: e, Fix: _engine.Store.FixFor(e.Signature))).ToList();
         Fill(_errors, all.Where(x => x.Fix == null && !x.Entry.Dismissed).Select(x => (x.Entry, (string?)null)));
-        Fill(_fixed, all.Where(x => x.Fix != null).Select(x => (x.Entry, (string?)(x.Fix!.Interrupted ? "interrupted" : x.Fix.State))));
+        Fill(_fixed, all.Where(x => x.Fix != null).Select(x => (x.Entry, x.Fix!.Interrupted ? "interrupted" : x.Fix.State)));
         if (_selected != null && !_errors.Items.Cast<ListViewItem>().Concat(_fixed.Items.Cast<ListViewItem>()).Any(i => i.Tag == _selected)) _selected = null;
         ShowSelected();
         ShowLink();

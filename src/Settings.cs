@@ -1,5 +1,3 @@
-using Anthropic;
-using NLua;
 using System.Text;
 using System.Text.Json;
 
