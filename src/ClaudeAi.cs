@@ -96,10 +96,10 @@ static class ClaudeAi
 
       foreach (var block in r.Content)
       {
-        if (block.TryPickText(out var t0))
+        if (block.TryPickText(out var text))
         {
-          said.Append(t0.Text);
-          back.Add(new BetaTextBlockParam { Text = t0.Text });
+          said.Append(text.Text);
+          back.Add(new BetaTextBlockParam { Text = text.Text });
         }
         else if (block.TryPickThinking(out var th))
         {

@@ -234,7 +234,7 @@ internal sealed class Engine : IDisposable
     /// <summary>A fix is retired when the update happened *and* the error is
     /// gone from that session on. If the error is still there (a different
     /// defect, or the same one returning after the update) the fix is kept.</summary>
-    private void RetireIfUpdateFixed(List<(string Flavor, long Since)> sessions)
+    private void RetireIfUpdateFixed(List<(string Id, long Start)> sessions)
     {
         foreach (var fix in Store.FixesNow()
                                  .Where(f => f.State == "wiped" && f.WipedAt.HasValue).ToList())
@@ -242,7 +242,7 @@ internal sealed class Engine : IDisposable
             var since = new DateTimeOffset(fix.WipedAt!.Value).ToUnixTimeSeconds();
             // A session must start more than 5 seconds after the wipe. With a wipe at 1000, a
             // session at 1005 does not count, but one at 1006 does.
-            if (!sessions.Any(s => s.Since > since + 5)) continue; // no login since the update yet
+            if (!sessions.Any(s => s.Start > since + 5)) continue; // no login since the update yet
             var err = Store.ErrorsNow().FirstOrDefault(x => x.Signature == fix.Signature);
             // Any sighting at or after the wipe time keeps the fix.
             if (err != null && err.Last >= fix.WipedAt) continue;  // the error is still there

@@ -37,11 +37,9 @@ internal sealed class Link : IDisposable
 
     /// A whole report, as its key=value lines.
     public event Action<Dictionary<string, string>> Report;
-    /// When each file names itself.
+    /// An error's id and how many times it has happened now.
     public event Action<string, int> Count;
-    /// <param name="name">Which of a code's files.</param>
-    /// <param name="gotten">How much of it is here.</param>
-    /// <param name="of">Out of.</param>
+    /// A report's id, how many of its parts are here, and out of how many.
     public event Action<string, int, int> PartSeen;
     public bool GameOpen => _window != IntPtr.Zero;
 
@@ -137,12 +135,10 @@ internal sealed class Link : IDisposable
         if (data.Length < 2) return;
         if (data[0] == RecPart)
         {
-            var parsed = Parts.Parse(data);
-            if (parsed == null) return;
-            var p = parsed.Value;
+            if (Parts.Parse(data) is not { } p) return;
             // Reports one more than already held, never more than the total.
-            PartSeen?.Invoke(p.Item1, Math.Min(p.Item3, _parts.Have(p.Item1) + 1), p.Item3);
-            byte[] whole = _parts.Add(p.Item1, p.Item2, p.Item3, p.Item4);
+            PartSeen?.Invoke(p.Id, Math.Min(p.Of, _parts.Have(p.Id) + 1), p.Of);
+            byte[] whole = _parts.Add(p.Id, p.N, p.Of, p.Body);
             if (whole != null) Report?.Invoke(ParseReport(Encoding.UTF8.GetString(whole)));
         }
         else if (data[0] == RecCount)
@@ -264,7 +260,7 @@ internal sealed class Link : IDisposable
     }
 
     /// The average colour in the middle of cell i, or -1s when it is off the picture.
-    private static (int, int, int) Sample(int[] px, int w, int h, int sq, int dx, int dy, int i)
+    private static (int R, int G, int B) Sample(int[] px, int w, int h, int sq, int dx, int dy, int i)
     {
         int x0 = dx + i % Cols * sq, y0 = dy + i / Cols * sq;
         // Keeps to the middle of the cell. A 2 px cell gives one pixel, and a 4 or 8 px cell a 2×2
@@ -294,16 +290,16 @@ internal sealed class Link : IDisposable
         var dark = Sample(px, w, h, sq, dx, dy, 2);
         var light = Sample(px, w, h, sq, dx, dy, 3);
         // Cells 2 and 3 must be near black and near white before any level is trusted.
-        if (dark.Item1 < 0 || dark.Item1 > 90 || dark.Item2 > 90 || dark.Item3 > 90
-            || light.Item1 < 160 || light.Item2 < 160 || light.Item3 < 160) return null;
+        if (dark.R < 0 || dark.R > 90 || dark.G > 90 || dark.B > 90
+            || light.R < 160 || light.G < 160 || light.B < 160) return null;
         var low = Sample(px, w, h, sq, dx, dy, 4);
         var high = Sample(px, w, h, sq, dx, dy, 5);
         // The four levels of each channel, as this grid draws them.
         int[][] levels =
         {
-            new[] { dark.Item1, low.Item1, high.Item1, light.Item1 },
-            new[] { dark.Item2, low.Item2, high.Item2, light.Item2 },
-            new[] { dark.Item3, low.Item3, high.Item3, light.Item3 },
+            new[] { dark.R, low.R, high.R, light.R },
+            new[] { dark.G, low.G, high.G, light.G },
+            new[] { dark.B, low.B, high.B, light.B },
         };
         int Level(int ch, int v)
         {
@@ -330,7 +326,7 @@ internal sealed class Link : IDisposable
         foreach (int[] l in levels)
             if (l[0] + 20 >= l[1] || l[1] + 20 >= l[2] || l[2] + 20 >= l[3]) return null;
         for (int i = 0; i < Magic.Length; i++)
-            if (Cell(i) != Magic[i].Item1 * 16 + Magic[i].Item2 * 4 + Magic[i].Item3) return null;
+            if (Cell(i) != Magic[i].R * 16 + Magic[i].G * 4 + Magic[i].B) return null;
 
         int seq = Cell(8);
         // 756 bytes is 252 groups of four cells: 1008 of the 1010 cells after the header.
@@ -368,7 +364,7 @@ internal sealed class Link : IDisposable
     public void Dispose() { _timer.Dispose(); _small?.Dispose(); _big?.Dispose(); }
 
     /// The fixed cells at the start of the first row, as levels per channel.
-    private static readonly (int, int, int)[] Magic = [
+    private static readonly (int R, int G, int B)[] Magic = [
         (3, 0, 3), (0, 3, 0), (0, 0, 0), (3, 3, 3),
         (1, 1, 1), (2, 2, 2), (3, 0, 3), (0, 3, 0)];
 }

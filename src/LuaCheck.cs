@@ -51,8 +51,8 @@ internal static class LuaCheck
         // Comments and strings are stripped first, so a "//" inside a string or a "--" comment is
         // not counted.
         string before = Code(e.Before), after = Code(e.After);
-        foreach (var (misses, form) in Newer)
-            if (form.Matches(after).Count > form.Matches(before).Count) return misses;
+        foreach (var (name, form) in Newer)
+            if (form.Matches(after).Count > form.Matches(before).Count) return name;
         return null;
     }
 
@@ -112,7 +112,7 @@ internal static class LuaCheck
         Regex.Replace(text, @"<!--.*?-->", " ", RegexOptions.Singleline);
 
     /// Forms the game's Lua does not have, each with what it is called.
-    private static readonly (string, Regex)[] Newer =
+    private static readonly (string Name, Regex Form)[] Newer =
     {
         ("whole-number division (//)", new Regex(@"//")),
         ("goto", new Regex(@"\bgoto\b")),

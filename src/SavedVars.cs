@@ -37,7 +37,7 @@ static class SavedVars
     }
 
     /// <summary>Opens with its sharing flags - the running game keeps the file open.</summary>
-    public static List<Dictionary<string, string>> Errors(string file, out List<(string id, long start)> sessions)
+    public static List<Dictionary<string, string>> Errors(string file, out List<(string Id, long Start)> sessions)
     {
         sessions = [];
         var errors = new List<Dictionary<string, string>>();
@@ -70,9 +70,9 @@ static class SavedVars
         }
 
         // The play sessions the file lists, with their start times.
-        if (root.GetValueOrDefault("sessions") is Dictionary<string, object?> all)
+        if (root.GetValueOrDefault("sessions") is Dictionary<string, object?> savedSessions)
         {
-            foreach (var s in all.Values.OfType<Dictionary<string, object?>>())
+            foreach (var s in savedSessions.Values.OfType<Dictionary<string, object?>>())
             {
                 if (s.GetValueOrDefault("id") is string sid &&
                     s.GetValueOrDefault("start") is double at)
@@ -83,12 +83,12 @@ static class SavedVars
             }
         }
 
-        if (root.GetValueOrDefault("errors") is not Dictionary<string, object?> all2)
+        if (root.GetValueOrDefault("errors") is not Dictionary<string, object?> savedErrors)
         {
             return errors;
         }
         // Numeric keys read back in order; an entry needs an id and a message.
-        foreach (var slot in all2.OrderBy(k => int.TryParse(k.Key, out var n) ? n : 0))
+        foreach (var slot in savedErrors.OrderBy(k => int.TryParse(k.Key, out var n) ? n : 0))
         {
             if (slot.Value is not Dictionary<string, object?> e)
             {
