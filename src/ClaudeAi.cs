@@ -51,7 +51,7 @@ static class ClaudeAi
 
     // Each round is one request, so at most 12 requests run, and tool answers feed the next one.
     // Running out of rounds throws.
-    for (var i = 0; i < 12; i++)
+    for (var i = 0; i < Ai.MaxRounds; i++)
     {
       var p = new MessageCreateParams
       {

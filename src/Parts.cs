@@ -19,7 +19,7 @@ internal sealed class Parts
         // Byte 0 is skipped and only the first 64 bytes are searched, so a fourth '|' past that
         // rejects the record.
         for (int i = 1; i < rec.Length && i < 64 && pipes.Count < 4; i++)
-            if (rec[i] == 0x7C) pipes.Add(i);
+            if (rec[i] == '|') pipes.Add(i);
         if (pipes.Count < 4) return null;
         var h = Encoding.ASCII.GetString(rec, 1, pipes[3] - 1).Split('|');
         if (h.Length != 4 || h[0] != "LM1" || !int.TryParse(h[2], out var n)

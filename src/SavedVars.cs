@@ -282,7 +282,7 @@ static class SavedVars
                 if (c != '\\')
                 {
                     // A character outside the basic plane is a surrogate pair, encoded as one.
-                    Append(char.IsSurrogatePair(s, _i - 1) ? s.Substring(_i++ - 1, 2) : c.ToString(), ref bytes);
+                    Append(char.IsSurrogatePair(s, _i - 1) ? s.Substring(_i++ - 1, 2) : c.ToString(), bytes);
                     continue;
                 }
                 if (_i >= s.Length)
@@ -312,7 +312,7 @@ static class SavedVars
                 else
                 {
                     // Any other escaped character stands for itself, which covers \\, \" and \'.
-                    Append(e.ToString(), ref bytes);
+                    Append(e.ToString(), bytes);
                 }
             }
             // Steps past the closing quote. On an unterminated string this goes one past the end,
@@ -323,7 +323,7 @@ static class SavedVars
             return Encoding.UTF8.GetString(bytes.ToArray());
         }
 
-        static void Append(string t, ref List<byte> bytes) =>
+        static void Append(string t, List<byte> bytes) =>
             bytes.AddRange(Encoding.UTF8.GetBytes(t));
 
         Dictionary<string, object?>? Table()
