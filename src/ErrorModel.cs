@@ -68,7 +68,7 @@ sealed class ErrorEntry
         // The reported name is kept unless it is empty, "unknown", a truncated "..." path, or the
         // bare "Interface" folder.
         if (addOn.Length > 0 && addOn != "unknown" && !addOn.StartsWith("...")
-            && !addOn.Equals("Interface", System.StringComparison.OrdinalIgnoreCase))
+            && !addOn.Equals("Interface", StringComparison.OrdinalIgnoreCase))
             return addOn;
         foreach (string s in new[] { msg, stack })
         {
@@ -86,9 +86,9 @@ sealed class ErrorEntry
     public static string RealFile(string file, string addOn)
     {
         string f = file.Replace('\\', '/');
-        int i = f.IndexOf("/" + addOn + "/", System.StringComparison.OrdinalIgnoreCase);
+        int i = f.IndexOf("/" + addOn + "/", StringComparison.OrdinalIgnoreCase);
         if (i >= 0) return f[(i + addOn.Length + 2)..];
-        return f.StartsWith(addOn + "/", System.StringComparison.OrdinalIgnoreCase)
+        return f.StartsWith(addOn + "/", StringComparison.OrdinalIgnoreCase)
             ? f[(addOn.Length + 1)..] : file;
     }
 
@@ -117,8 +117,8 @@ sealed class ErrorEntry
             Message = clean.Clean(msg),
             Stack = clean.Clean(f.GetValueOrDefault("stack")),
             Locals = clean.Clean(f.GetValueOrDefault("locals")),
-            Count = System.Math.Max(1, count),
-            First = first > 0 ? System.DateTimeOffset.FromUnixTimeSeconds(first).LocalDateTime : System.DateTime.Now,
+            Count = Math.Max(1, count),
+            First = first > 0 ? DateTimeOffset.FromUnixTimeSeconds(first).LocalDateTime : DateTime.Now,
             Game = f.GetValueOrDefault("game") ?? "",
             AddOnVersion = f.GetValueOrDefault("av") ?? f.GetValueOrDefault("addonVersion") ?? "",
         };
@@ -130,7 +130,7 @@ sealed class ErrorEntry
         // This must run after RealAddOn, because it strips the resolved add-on's folder, not the
         // reported one.
         e.File = RealFile(e.File, e.AddOn);
-        e.Last = last > 0 ? System.DateTimeOffset.FromUnixTimeSeconds(last).LocalDateTime : e.First;
+        e.Last = last > 0 ? DateTimeOffset.FromUnixTimeSeconds(last).LocalDateTime : e.First;
         string? id = f.GetValueOrDefault("id");
         // An entry without an id never joins an existing one in Add. It can only raise that
         // entry's Count to its own.
@@ -211,7 +211,7 @@ sealed class Store
     static string FixesPath => Path.Combine(Settings.Folder, "fixes.json");
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     readonly object _gate = new();
-    public event System.Action? Changed;
+    public event Action? Changed;
 
     public static Store Load()
     {
@@ -221,7 +221,7 @@ sealed class Store
             if (File.Exists(ErrorsPath))
                 s.Errors = JsonSerializer.Deserialize<List<ErrorEntry>>(File.ReadAllText(ErrorsPath)) ?? new();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Keep the unreadable file for diagnosis instead of letting the next
             // Save overwrite it and destroy the evidence.
@@ -242,7 +242,7 @@ sealed class Store
                 Log.Write("fix list missing; restored it from its previous copy");
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log.Write("fixes list unreadable: " + ex.Message);
             // The bad file is moved away first, so the next Save writes a fresh one instead of
@@ -256,7 +256,7 @@ sealed class Store
                     s.Fixes = JsonSerializer.Deserialize<List<AppliedFix>>(File.ReadAllText(FixesPath + ".prev")) ?? new();
                 Log.Write("restored the fix list from its previous copy");
             }
-            catch (System.Exception ex2) { Log.Write("previous fix list unreadable too: " + ex2.Message); }
+            catch (Exception ex2) { Log.Write("previous fix list unreadable too: " + ex2.Message); }
         }
         // Re-point entries at the real add-on. Decided when the entry was first
         // written; a build that couldn't see through the wrapper filed it under
@@ -301,7 +301,7 @@ sealed class Store
     {
         // The suffix has one-second resolution. If the move fails, the file stays in place and the
         // next Save replaces it.
-        try { File.Move(path, path + ".unreadable-" + System.DateTime.Now.ToString("yyyyMMdd-HHmmss")); }
+        try { File.Move(path, path + ".unreadable-" + DateTime.Now.ToString("yyyyMMdd-HHmmss")); }
         catch { }
     }
 
@@ -384,7 +384,7 @@ sealed class Store
         {
             // Timestamp recovered from the log: a later line of the same error
             // has the correct "times seen", but this is still just one sighting.
-            have.Count = System.Math.Max(have.Count, e.Count);
+            have.Count = Math.Max(have.Count, e.Count);
             if (e.Last > have.Last) have.Last = e.Last;
         }
         // The longest stack and locals are kept, whichever report they came from.

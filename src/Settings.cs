@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -106,9 +107,9 @@ internal sealed class Settings {
         unreadable = false;
         try {
             if (!File.Exists(KeysPath)) return new();
-            var bytes = System.Security.Cryptography.ProtectedData.Unprotect(
+            var bytes = ProtectedData.Unprotect(
                 File.ReadAllBytes(KeysPath), Entropy,
-                System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                DataProtectionScope.CurrentUser);
             return JsonSerializer.Deserialize<Dictionary<string, string>>(Encoding.UTF8.GetString(bytes)) ?? new();
         } catch (Exception ex) {
             Log.Write("saved keys unreadable: " + ex.GetType().Name);
@@ -134,9 +135,9 @@ internal sealed class Settings {
             if (string.IsNullOrWhiteSpace(key)) all.Remove(p.ToString());
             else                         all[p.ToString()] = key.Trim();
             Directory.CreateDirectory(Folder);
-            var bytes = System.Security.Cryptography.ProtectedData.Protect(
+            var bytes = ProtectedData.Protect(
                 Encoding.UTF8.GetBytes(JsonSerializer.Serialize(all)), Entropy,
-                System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                DataProtectionScope.CurrentUser);
             var tmp = KeysPath + ".tmp";
             Fixer.WriteDurable(tmp, bytes);
             Fixer.DurableMove(tmp, KeysPath);
