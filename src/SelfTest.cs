@@ -157,7 +157,7 @@ internal static class SelfTest
 
     static byte[] Record(int type, string text) => [(byte)type, .. Encoding.UTF8.GetBytes(text)];
 
-    // ------------------------------------------------------------------ jobs
+    // ------------------------------------------------------------------ what a player does
 
     static void Terms()
     {
@@ -438,7 +438,7 @@ internal static class SelfTest
         Is(File.Exists(file) && File.ReadAllText(file).Contains("self-test line"), "the line isn't in today's log");
     }
 
-    // ------------------------------------------------------------------ rules
+    // ------------------------------------------------------------------ the rules beneath
 
     static void PartsRules()
     {
